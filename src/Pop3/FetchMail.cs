@@ -111,7 +111,11 @@ namespace Pop3
                     if (oDsPop3MailsNucleus != null & oDsPop3MailsNucleus.Tables.Count > 0 && oDsPop3MailsNucleus.Tables[0].Rows.Count > 0)
                         sLog += ". Fetched Mail, UID : " + oDsPop3MailsNucleus.Tables["MAIL_DETAILS"].Rows[0]["MAIL_SERVER_UID"].ToString() + " Subject : " + oDsPop3MailsNucleus.Tables["MAIL_DETAILS"].Rows[0]["SUBJECT"].ToString();
                     else
+                    {
                         sLog += ". Mail Fetched successfully, No new Mail Fetched.";
+                        bDoLoop = false;
+                        break;
+                    }
 
                     //Add temp column PATHNAME
                     if (!oDsPop3MailsNucleus.Tables["ATTACHMENTS"].Columns.Contains("PATHNAME"))
