@@ -12,7 +12,6 @@ using System.ServiceProcess;
 using System.Data.SqlClient;
 using Pop3;
 using Shared;
-using Nucleus_GateWay;
 using System.Security.Cryptography.X509Certificates;
 
 
@@ -394,7 +393,7 @@ namespace WrenchEpcScheduler
                                 sFileExt = string.Empty;
                                 DataRow[] presults_att = null;
                                 sMailFileName = CompileSQL(dr["Subject"].ToString());
-                                sMailFileName = RemoveIllegalCharacters_In_FileNames(sMailFileName);
+                                sMailFileName = new FetchMail().RemoveIllegalCharacters_In_FileNames(sMailFileName);
                                 if (sMailFileName.Length > 100) //schema limit
                                     sMailFileName = sMailFileName.Substring(0, 100);
                                 sFileExt = System.IO.Path.GetExtension(sMailFileName);
@@ -665,11 +664,11 @@ namespace WrenchEpcScheduler
                 iRetVal = Shared.Manager.ReadData("SERVER", "PROXY_PASSWORD", ref sProxyPwd,
                                         sConfigFilePath, ref sServerPath);
 
-                iRetVal = Shared.Cryptography.Decrypt_String(sConfigURL.ToString(), ref sDecryptedURL, ref sServerPath);
+                iRetVal = Cryptography.Decrypt_String(sConfigURL.ToString(), ref sDecryptedURL, ref sServerPath);
 
-                iRetVal = Shared.Cryptography.Decrypt_String(sProxyURL.ToString(), ref sDecryptedProxyURL, ref sServerPath);
-                iRetVal = Shared.Cryptography.Decrypt_String(sProxyUser.ToString(), ref sDecryptedProxyUser, ref sServerPath);
-                iRetVal = Shared.Cryptography.Decrypt_String(sProxyPwd.ToString(), ref sDecryptedProxyPwd, ref sServerPath);
+                iRetVal = Cryptography.Decrypt_String(sProxyURL.ToString(), ref sDecryptedProxyURL, ref sServerPath);
+                iRetVal = Cryptography.Decrypt_String(sProxyUser.ToString(), ref sDecryptedProxyUser, ref sServerPath);
+                iRetVal = Cryptography.Decrypt_String(sProxyPwd.ToString(), ref sDecryptedProxyPwd, ref sServerPath);
 
                 sDecryptedURL = sDecryptedURL.Replace("\0", "");
                 sDecryptedProxyURL = sDecryptedProxyURL.Replace("\0", "");
