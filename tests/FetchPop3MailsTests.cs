@@ -14,6 +14,7 @@ namespace WrenchEpcScheduler.Tests
     public class FetchPop3MailsTests
     {
         private const string Maildir = "/var/tmp/wrench-mail/wrench/Maildir/";
+        private const string Dated = "\r\nDate: Sat, 12 Dec 2026 10:15:00 +0000";
 
         public FetchPop3MailsTests()
         {
@@ -31,8 +32,8 @@ namespace WrenchEpcScheduler.Tests
         [Fact]
         public void ProjectMailIsFiledWithFilesLinksAndLastUidThenNotAgain()
         {
-            Deliver("Drawing review", "Ann Lee <ann@site.test>", null);
-            Deliver("Site photos", "someone@outside.test", "notes.txt");
+            Deliver("Drawing review", "To: Ann Lee <ann@site.test>" + Dated, null);
+            Deliver("Site photos", "To: someone@outside.test" + Dated, "notes.txt");
             string sLog = string.Empty;
             Assert.Equal(string.Empty, Fetch(NucleusEnumerators.ProcessType.PROJECT, 0, 0, ref sLog));
 
@@ -54,7 +55,7 @@ namespace WrenchEpcScheduler.Tests
         [Fact]
         public void MailAlreadyFiledForTheProjectIsSkipped()
         {
-            Deliver("Drawing review", "ann@site.test", null);
+            Deliver("Drawing review", "To: ann@site.test" + Dated, null);
             string sLog = string.Empty;
             Fetch(NucleusEnumerators.ProcessType.PROJECT, 0, 0, ref sLog);
             Scalar("DELETE FROM FETCH_MAIL_DETAILS");
@@ -68,10 +69,45 @@ namespace WrenchEpcScheduler.Tests
         public void MissingConfigFileStopsTheFetchWithAnError()
         {
             File.Delete(Path.Combine(Application.StartupPath, "WrenchConfig.xml"));
-            Deliver("Drawing review", "ann@site.test", null);
+            Deliver("Drawing review", "To: ann@site.test" + Dated, null);
             string sLog = string.Empty;
             Assert.StartsWith("Failed to get previous mail details.", Fetch(NucleusEnumerators.ProcessType.PROJECT, 0, 0, ref sLog));
             Assert.Equal(0L, Scalar("SELECT count(*) FROM DOC_INFO"));
+        }
+
+        [Fact]
+        public void SiteEngineeringMailIsFiledConfidentialReleasedWithRecipientsAndFetchDate()
+        {
+            Deliver("Pump datasheet", "To: Ann Lee <ann@site.test>\r\nCc: ext@outside.test" + Dated, null);
+            string sLog = string.Empty;
+            Assert.Equal(string.Empty, Fetch(NucleusEnumerators.ProcessType.SITEENGG, 7, 0, ref sLog));
+
+            Assert.Equal("1|3|1|1|ANN|ext@outside.test", Scalar("SELECT concat_ws('|', IS_RELEASED, REV_SERIES_ID, CORR_SOURCE, IS_CONFIDENTIAL, r.RECIPIENTS, e.RECIPIENTS)"
+                + " FROM DOC_INFO JOIN DOC_CORRESPONDENCE c USING (IDOC_ID) JOIN CORRESPONDENCE_RECIPIENTS r ON r.CORR_ID = c.CORR_ID AND r.RECIPIENTS_TYPE = 0"
+                + " JOIN CORRESPONDENCE_EXT_RECIPIENTS e ON e.CORR_ID = c.CORR_ID AND e.RECIPIENTS_TYPE = 1 WHERE GENO_KEY = 7"));
+            Assert.Equal(1L, Scalar("SELECT count(*) FROM FETCH_MAIL_DETAILS WHERE OBJECT_TYPE = 10 AND OBJECT_ID = 7"));
+            Assert.Equal(new DateTimeOffset(2026, 12, 12, 10, 15, 0, TimeSpan.Zero).LocalDateTime, Scalar("SELECT MAIL_FETCH_ON FROM GENO_FETCH_MAIL WHERE GENO_KEY = 7"));
+
+            Deliver("Pump datasheet rev B", "To: ann@site.test\r\nDate: Sun, 13 Dec 2026 09:00:00 +0000", null);
+            Assert.Equal(string.Empty, Fetch(NucleusEnumerators.ProcessType.SITEENGG, 7, 0, ref sLog));
+            Assert.Equal(2L, Scalar("SELECT count(*) FROM DOC_INFO WHERE GENO_KEY = 7"));
+            Assert.Equal(new DateTimeOffset(2026, 12, 13, 9, 0, 0, TimeSpan.Zero).LocalDateTime, Scalar("SELECT max(MAIL_FETCH_ON) FROM GENO_FETCH_MAIL"));
+            Assert.Equal(1L, Scalar("SELECT count(*) FROM GENO_FETCH_MAIL"));
+        }
+
+        [Fact]
+        public void DeleteFlagDeletesFetchedAndAlreadyFiledMailFromTheServer()
+        {
+            Deliver("Drawing review", "To: ann@site.test" + Dated, null);
+            string sLog = string.Empty;
+            Fetch(NucleusEnumerators.ProcessType.PROJECT, 0, 0, ref sLog);
+            Scalar("DELETE FROM FETCH_MAIL_DETAILS");
+            Deliver("Site photos", "To: ann@site.test" + Dated, "notes.txt");
+
+            Assert.Equal(string.Empty, Fetch(NucleusEnumerators.ProcessType.PROJECT, 0, 1, ref sLog));
+            Assert.Equal(2L, Scalar("SELECT count(*) FROM DOC_INFO"));
+            Assert.Empty(Directory.GetFiles(Maildir + "new"));
+            Assert.Empty(Directory.GetFiles(Maildir + "cur"));
         }
 
         private static string Fetch(NucleusEnumerators.ProcessType eObjectType, int iGenokey, int iDeleteMails, ref string rsLog)
@@ -84,10 +120,10 @@ namespace WrenchEpcScheduler.Tests
         }
 
         //Drops a mail from bob@outside.test into the mailbox, with a text attachment when sAttachment names one
-        private static void Deliver(string sSubject, string sTo, string sAttachment)
+        private static void Deliver(string sSubject, string sHeaders, string sAttachment)
         {
-            string sMail = "From: Bob <bob@outside.test>\r\nTo: " + sTo + "\r\nSubject: " + sSubject
-                + "\r\nDate: Sat, 12 Dec 2026 10:15:00 +0000\r\nMIME-Version: 1.0\r\nContent-Type: multipart/mixed; boundary=b\r\n\r\n"
+            string sMail = "From: Bob <bob@outside.test>\r\n" + sHeaders + "\r\nSubject: " + sSubject
+                + "\r\nMIME-Version: 1.0\r\nContent-Type: multipart/mixed; boundary=b\r\n\r\n"
                 + "--b\r\nContent-Type: text/plain\r\n\r\nPhotos of the site\r\n"
                 + (sAttachment == null ? string.Empty : "--b\r\nContent-Type: text/plain\r\nContent-Disposition: attachment; filename=" + sAttachment + "\r\n\r\nsite notes\r\n")
                 + "--b--\r\n";
