@@ -245,7 +245,7 @@ namespace WrenchEpcScheduler
                 memoryStream.Close();
                 cryptoStream.Close();
                 string Orginal = Encoding.Unicode.GetString(plainTextBytes, 0, decryptedByteCount);
-                rsOut = Orginal;
+                rsOut = Orginal.Replace("\0", "");
                 iRet = 1;
             }
             catch (System.Exception exc)
