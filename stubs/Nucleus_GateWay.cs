@@ -125,12 +125,11 @@ public class Nucleus_GateWay
                     oMain["FILE_ID"] = Shared.Tools.NextID(oCon, "NEXT_FILE_ID", "SYS_COUNTERS");
                     Insert(oCon, "DOC_INFO", oMain);
                     oMain["CORR_ID"] = Shared.Tools.NextID(oCon, "NEXT_CORR_ID", "SYS_COUNTERS");
-                    foreach (string sTable in new string[] { "INPUT_DOC_CORRESPONDENCE", "CORRESPONDENCE_RECIPIENTS", "CORRESPONDENCE_EXT_RECIPIENTS" })
-                        foreach (DataRow oRow in roDs.Tables[sTable].Rows.Cast<DataRow>().Where(r => r["PROCESS_ID"].ToString() == oMain["PROCESS_ID"].ToString()))
-                            if (sTable == "INPUT_DOC_CORRESPONDENCE")
-                                Insert(oCon, "DOC_CORRESPONDENCE", oRow, "CORR_ID", oMain["CORR_ID"], "IDOC_ID", oMain["IDOC_ID"]);
-                            else
-                                Insert(oCon, sTable, oRow, "CORR_ID", oMain["CORR_ID"]);
+                    foreach (DataRow oRow in RowsOf(roDs.Tables["INPUT_DOC_CORRESPONDENCE"], oMain))
+                        Insert(oCon, "DOC_CORRESPONDENCE", oRow, "CORR_ID", oMain["CORR_ID"], "IDOC_ID", oMain["IDOC_ID"]);
+                    foreach (string sTable in new string[] { "CORRESPONDENCE_RECIPIENTS", "CORRESPONDENCE_EXT_RECIPIENTS" })
+                        foreach (DataRow oRow in RowsOf(roDs.Tables[sTable], oMain))
+                            Insert(oCon, sTable, oRow, "CORR_ID", oMain["CORR_ID"]);
                 }
                 oTransaction.Commit();
             }
@@ -225,6 +224,12 @@ public class Nucleus_GateWay
                 oTable.Columns.Add(sColumn, typeof(object));
         }
         return oDs;
+    }
+
+    //The rows of a table that share the INPUT_MAIN row's PROCESS_ID
+    private static IEnumerable<DataRow> RowsOf(DataTable oTable, DataRow oMain)
+    {
+        return oTable.Rows.Cast<DataRow>().Where(oRow => oRow["PROCESS_ID"].ToString() == oMain["PROCESS_ID"].ToString());
     }
 
     //Inserts the row's set columns but PROCESS_ID, and the given column and value pairs

@@ -55,10 +55,8 @@ namespace WrenchEpcScheduler.Tests
         [Fact]
         public void MailAlreadyFiledForTheProjectIsSkipped()
         {
-            Deliver("Drawing review", "To: ann@site.test" + Dated, null);
             string sLog = string.Empty;
-            Fetch(NucleusEnumerators.ProcessType.PROJECT, 0, 0, ref sLog);
-            Scalar("DELETE FROM FETCH_MAIL_DETAILS");
+            FileThenForgetLastUid(ref sLog);
 
             Assert.Equal(string.Empty, Fetch(NucleusEnumerators.ProcessType.PROJECT, 0, 0, ref sLog));
             Assert.Contains("Mail Already existing in Wrench", sLog);
@@ -98,16 +96,22 @@ namespace WrenchEpcScheduler.Tests
         [Fact]
         public void DeleteFlagDeletesFetchedAndAlreadyFiledMailFromTheServer()
         {
-            Deliver("Drawing review", "To: ann@site.test" + Dated, null);
             string sLog = string.Empty;
-            Fetch(NucleusEnumerators.ProcessType.PROJECT, 0, 0, ref sLog);
-            Scalar("DELETE FROM FETCH_MAIL_DETAILS");
+            FileThenForgetLastUid(ref sLog);
             Deliver("Site photos", "To: ann@site.test" + Dated, "notes.txt");
 
             Assert.Equal(string.Empty, Fetch(NucleusEnumerators.ProcessType.PROJECT, 0, 1, ref sLog));
             Assert.Equal(2L, Scalar("SELECT count(*) FROM DOC_INFO"));
             Assert.Empty(Directory.GetFiles(Maildir + "new"));
             Assert.Empty(Directory.GetFiles(Maildir + "cur"));
+        }
+
+        //Files one mail for project 1, then forgets the last fetched UID, so that the next run fetches that mail again
+        private static void FileThenForgetLastUid(ref string rsLog)
+        {
+            Deliver("Drawing review", "To: ann@site.test" + Dated, null);
+            Fetch(NucleusEnumerators.ProcessType.PROJECT, 0, 0, ref rsLog);
+            Scalar("DELETE FROM FETCH_MAIL_DETAILS");
         }
 
         private static string Fetch(NucleusEnumerators.ProcessType eObjectType, int iGenokey, int iDeleteMails, ref string rsLog)
