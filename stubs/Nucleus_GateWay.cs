@@ -42,17 +42,18 @@ public class Nucleus_GateWay
                 if (iNext < oUids.Count)
                 {
                     MimeMessage oMessage = oPop3.GetMessage(iNext);
+                    string sUid = oUids[iNext];
                     string sFolder = Folder("MAIL_TEMP_FOLDER");
-                    string sMailFile = Path.Combine(sFolder, oUids[iNext] + ".html");
+                    string sMailFile = Path.Combine(sFolder, sUid + ".html");
                     File.WriteAllText(sMailFile, oMessage.HtmlBody ?? "<pre>" + WebUtility.HtmlEncode(oMessage.TextBody) + "</pre>");
                     DateTime dtDate = oMessage.Date.LocalDateTime;
-                    roDsOutput.Tables["MAIL_DETAILS"].Rows.Add(1, oUids[iNext], dtDate, oMessage.From.ToString(), dtDate, oMessage.Subject ?? string.Empty, sMailFile, oMessage.To.ToString(), oMessage.Cc.ToString());
+                    roDsOutput.Tables["MAIL_DETAILS"].Rows.Add(1, sUid, dtDate, oMessage.From.ToString(), dtDate, oMessage.Subject ?? string.Empty, sMailFile, oMessage.To.ToString(), oMessage.Cc.ToString());
                     foreach (MailboxAddress oAddress in oMessage.To.Mailboxes.Concat(oMessage.Cc.Mailboxes))
                         roDsOutput.Tables["RECIPIENTS"].Rows.Add(1, oAddress.Address, oAddress.Name);
                     int iAttachment = 0;
                     foreach (MimePart oPart in oMessage.Attachments.OfType<MimePart>())
                     {
-                        string sFile = Path.Combine(sFolder, oUids[iNext] + "_" + ++iAttachment + "_" + Path.GetFileName(oPart.FileName));
+                        string sFile = Path.Combine(sFolder, sUid + "_" + ++iAttachment + "_" + Path.GetFileName(oPart.FileName));
                         using (FileStream oStream = File.Create(sFile))
                             oPart.Content.DecodeTo(oStream);
                         roDsOutput.Tables["ATTACHMENTS"].Rows.Add(1, iAttachment, oPart.FileName, oPart.FileName, sFile);

@@ -13,23 +13,28 @@ namespace WrenchEpcScheduler
         /// <returns>1 if success -1 for failure</returns>
         public int GetData(string[] psSQL, ref DataSet roDs, ref string rsErr, params object[] poValues)
         {
-            Shared.Tools oTools = new Shared.Tools();
-            OpenConfig(ref oTools);
+            Shared.Tools oTools = OpenTools();
             return oTools.GetData(oTools.Native, psSQL, ref roDs, ref rsErr, poValues);
         }
 
         public int ExecuteSQL(string[] psSQL, ref int[] riRets, ref string rsErr)
         {
-            Shared.Tools oTools = new Shared.Tools();
-            OpenConfig(ref oTools);
+            Shared.Tools oTools = OpenTools();
             return oTools.ExecuteSQL(oTools.Native, psSQL, ref riRets, ref rsErr);
         }
 
         public int GetNextID(string sCounterName, string sTableName, ref int riNextID, ref string rsErr)
         {
+            Shared.Tools oTools = OpenTools();
+            return oTools.GetNextID(sCounterName, sTableName, ref riNextID, ref rsErr);
+        }
+
+        //The tools that OpenConfig sets up from the config file
+        private Shared.Tools OpenTools()
+        {
             Shared.Tools oTools = new Shared.Tools();
             OpenConfig(ref oTools);
-            return oTools.GetNextID(sCounterName, sTableName, ref riNextID, ref rsErr);
+            return oTools;
         }
 
         public string CompileSQL(string sValue)
