@@ -106,6 +106,30 @@ namespace WrenchEpcScheduler.Tests
             Assert.Empty(Directory.GetFiles(Maildir + "cur"));
         }
 
+        [Fact]
+        public void MailThatFailsToBeFiledIsReportedAndNotMarkedFetched()
+        {
+            //A file where the file store folder should be makes storing the mail's file fail; the mail's temp files stay
+            string sStore = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Setting("FILE_STORE_FOLDER"));
+            Directory.CreateDirectory(sStore);
+            Directory.Move(sStore, sStore + " kept");
+            File.WriteAllText(sStore, string.Empty);
+            try
+            {
+                Deliver("Drawing review", "To: ann@site.test" + Dated, null);
+                string sLog = string.Empty;
+                Assert.NotEqual(string.Empty, Fetch(NucleusEnumerators.ProcessType.PROJECT, 0, 0, ref sLog));
+                Assert.Contains("Saving of fetched mail to wrench failed", sLog);
+                Assert.Equal(0L, Scalar("SELECT count(*) FROM FETCH_MAIL_DETAILS"));
+            }
+            finally
+            {
+                File.Delete(sStore);
+                Directory.Move(sStore + " kept", sStore);
+                foreach (string sFile in Directory.GetFiles(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Setting("MAIL_TEMP_FOLDER")))) File.Delete(sFile);
+            }
+        }
+
         //Files one mail for project 1, then forgets the last fetched UID, so that the next run fetches that mail again
         private static void FileThenForgetLastUid(ref string rsLog)
         {

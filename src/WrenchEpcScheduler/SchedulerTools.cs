@@ -448,7 +448,7 @@ namespace WrenchEpcScheduler
 
                                 if (iObjectType == 5 || iObjectType == 1)
                                 {
-                                    LinkCorrespondenceToProject(iProjectID, iLogCorID, "", ref sErr);
+                                    if (LinkCorrespondenceToProject(iProjectID, iLogCorID, "", ref sErr) != 1) throw new ApplicationException(sErr);
                                     dr["COR_MAIL_ID"] = iLogCorID;
   
                                     psSQL[0] = "" +
@@ -592,6 +592,7 @@ namespace WrenchEpcScheduler
             }
             catch (System.Exception ex)
             {
+                iRetVal = -1;
                 sErr = ex.Message.ToString();
                 sLog = sLog + sErr.ToString();
             }
@@ -763,6 +764,7 @@ namespace WrenchEpcScheduler
             catch (System.Exception ex)
             {
                 rsErr = ex.Message.ToString();
+                return -1;
             }
             finally
             {
