@@ -1,7 +1,9 @@
 using System;
 using System.Configuration;
 using System.Data;
+using System.Globalization;
 using System.IO;
+using System.Threading;
 using System.Windows.Forms;
 using Npgsql;
 using Xunit;
@@ -104,6 +106,25 @@ namespace WrenchEpcScheduler.Tests
             Assert.Equal(2L, Scalar("SELECT count(*) FROM DOC_INFO"));
             Assert.Empty(Directory.GetFiles(Maildir + "new"));
             Assert.Empty(Directory.GetFiles(Maildir + "cur"));
+        }
+
+        [Fact]
+        public void MailToAnAddressWithAQuoteIsFiledUnderAFrenchCulture()
+        {
+            Deliver("Drawing review", "To: o'brien@outside.test" + Dated, null);
+            string sLog = string.Empty;
+            CultureInfo oCulture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("fr-FR");
+            try
+            {
+                Assert.Equal(string.Empty, Fetch(NucleusEnumerators.ProcessType.PROJECT, 0, 0, ref sLog));
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = oCulture;
+            }
+            Assert.Equal("o'brien@outside.test", Scalar("SELECT MAIL_TO FROM DOC_CORRESPONDENCE"));
+            Assert.Equal(new DateTimeOffset(2026, 12, 12, 10, 15, 0, TimeSpan.Zero).LocalDateTime, Scalar("SELECT MAIL_RECEIPT_DATE FROM DOC_CORRESPONDENCE"));
         }
 
         [Fact]

@@ -132,14 +132,14 @@ namespace WrenchEpcScheduler
                             psSQL[0] = "*,SELECT count(*) MAIL_ID FROM DOC_CORRESPONDENCE INNER JOIN DOC_INFO ON DOC_CORRESPONDENCE.IDOC_ID=DOC_INFO.IDOC_ID " +
 
                                         "WHERE MAIL_FROM = '" + CompileSQL(dr["SenderName"].ToString()) + "' AND MAIL_SUBJECT = '" + CompileSQL(dr["Subject"].ToString()) + "' " +
-                                        "AND convert(varchar,MAIL_RECEIPT_DATE,20)='" + Convert.ToDateTime(dr["ReceivedTime"].ToString()).ToString("yyyy-MM-dd HH:mm:ss") + "' AND ORDER_ID=" + iProjectID;
+                                        "AND convert(varchar,MAIL_RECEIPT_DATE,20)='" + Convert.ToDateTime(dr["ReceivedTime"].ToString()).ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.CreateSpecificCulture("en-US")) + "' AND ORDER_ID=" + iProjectID;
                         }
                         else
                         {
                             psSQL[0] = "*,SELECT count(*) MAIL_ID FROM DOC_CORRESPONDENCE INNER JOIN DOC_INFO ON DOC_CORRESPONDENCE.IDOC_ID=DOC_INFO.IDOC_ID " +
 
                                         "WHERE MAIL_FROM = '" + CompileSQL(dr["SenderName"].ToString()) + "' AND MAIL_SUBJECT = '" + CompileSQL(dr["Subject"].ToString()) + "' " +
-                                        "AND convert(varchar,MAIL_RECEIPT_DATE,20)='" + Convert.ToDateTime(dr["ReceivedTime"].ToString()).ToString("yyyy-MM-dd HH:mm:ss") + "' AND GENO_KEY =" + iGenokey;
+                                        "AND convert(varchar,MAIL_RECEIPT_DATE,20)='" + Convert.ToDateTime(dr["ReceivedTime"].ToString()).ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.CreateSpecificCulture("en-US")) + "' AND GENO_KEY =" + iGenokey;
                         }
                         if (this.GetData(psSQL, ref dsMailCount, ref sErr) != 1) throw new System.ApplicationException(sErr);
                         psSQL[0] = null;
@@ -149,7 +149,7 @@ namespace WrenchEpcScheduler
                             if (Convert.ToInt32(dsMailCount.Tables[0].Rows[0]["MAIL_ID"].ToString()) == 0)
                             {
                                 if (dr["SentOn"] != null && dr["SentOn"].ToString() != String.Empty)
-                                    MailReceivedOn = "'" + Convert.ToDateTime(dr["SentOn"].ToString()).ToString("yyyy/MMM/dd HH:mm:ss") + "'";
+                                    MailReceivedOn = "'" + Convert.ToDateTime(dr["SentOn"].ToString()).ToString("yyyy/MMM/dd HH:mm:ss", System.Globalization.CultureInfo.CreateSpecificCulture("en-US")) + "'";
                                 else
                                     MailReceivedOn = "NULL"; // Mail as received on date time of receipt
 
@@ -166,7 +166,7 @@ namespace WrenchEpcScheduler
 
 
                                 if (dr["ReceivedTime"] != null && dr["ReceivedTime"].ToString() != String.Empty)
-                                    sMailDateTime = Convert.ToDateTime(dr["ReceivedTime"].ToString()).ToString("yyyy/MMM/dd HH:mm:ss");
+                                    sMailDateTime = Convert.ToDateTime(dr["ReceivedTime"].ToString()).ToString("yyyy/MMM/dd HH:mm:ss", System.Globalization.CultureInfo.CreateSpecificCulture("en-US"));
                                 else
                                     sMailDateTime = string.Empty;// Mail as received on date time of receipt
 
@@ -231,7 +231,7 @@ namespace WrenchEpcScheduler
                                     {
                                         if (sUserSplit[i].Contains("@") && !sUserSplit[i].Contains("\""))
                                         {
-                                            sToUserLoginNamePattern = "'" + CompileSpecialCharacter(sUserSplit[i].ToString()) + "'";
+                                            sToUserLoginNamePattern = "'" + CompileSQL(CompileSpecialCharacter(sUserSplit[i].ToString())) + "'";
                                             sToUserEmailPattern = CompileSpecialCharacter(sUserSplit[i].ToString()) + ";";
                                             psSQL[0] = "*, SELECT LOGIN_NAME,USER_NAME FROM USER_MSTR WHERE EXT_MAIL_ID in (" + sToUserLoginNamePattern + ")";
                                             if (Wrenchtools.GetData(Wrenchtools.Native, psSQL, ref oDsToUser, ref sErr) != 1) throw new System.ApplicationException(sErr);
@@ -260,7 +260,7 @@ namespace WrenchEpcScheduler
                                     {
                                         if (sCCUserSplit[i].Contains("@") && !sCCUserSplit[i].Contains("\""))
                                         {
-                                            sCCUserLoginNamePattern = "'" + CompileSpecialCharacter(sCCUserSplit[i].ToString()) + "'";
+                                            sCCUserLoginNamePattern = "'" + CompileSQL(CompileSpecialCharacter(sCCUserSplit[i].ToString())) + "'";
                                             sCCUserEmailPattern = CompileSpecialCharacter(sCCUserSplit[i].ToString()) + ";";
                                             psSQL[0] = "*, SELECT LOGIN_NAME,USER_NAME FROM USER_MSTR WHERE EXT_MAIL_ID in (" + sCCUserLoginNamePattern + ")";
                                             if (Wrenchtools.GetData(Wrenchtools.Native, psSQL, ref oDsCCUser, ref sErr) != 1) throw new System.ApplicationException(sErr);
