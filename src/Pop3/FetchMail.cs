@@ -222,7 +222,7 @@ namespace Pop3
                     if (sPrevMailUID.Length > 0)
                     {
                         sLog += ". Update latest Mail UID into DB. Object Type : " + iObjectType + " Object ID : " + iObjectID;
-                        sSQLs[0] = "UPDATE FETCH_MAIL_DETAILS SET UNIQUE_MAIL_ID='" + oSchedTools.CompileSQL(oSchedTools.CompileSQL(oDsPop3Mails.Tables["MAILDETAILS"].Rows[0]["UNIQUE_MAIL_ID"].ToString())) + "'"
+                        sSQLs[0] = "UPDATE FETCH_MAIL_DETAILS SET UNIQUE_MAIL_ID='" + oSchedTools.CompileSQL(oDsPop3Mails.Tables["MAILDETAILS"].Rows[0]["UNIQUE_MAIL_ID"].ToString()) + "'"
                                    + " WHERE OBJECT_TYPE=" + iObjectType
                                    + " AND OBJECT_ID=" + iObjectID;
                         if (!(oSchedTools.ExecuteSQL(sSQLs, ref iRets, ref sErr) == 1))

@@ -314,8 +314,8 @@ namespace WrenchEpcScheduler
                                 oDRow["AGEING_DAYS_PRIORITY"] = 2;
                                 oDRow["MAIL_SUBJECT"] = sSubject;
                                 oDRow["MAIL_DIRECTION"] = 0;
-                                oDRow["LETTER_DATE"] = Convert.ToDateTime(oDsPOP3Mails.Tables["MailDetails"].Rows[0]["RECEIVEDTIME"].ToString()).ToString("yyyy/MMM/dd HH:mm:ss", System.Globalization.CultureInfo.CreateSpecificCulture("en-US"));
-                                oDRow["CORR_RECEIPT_DATE"] = Convert.ToDateTime(oDsPOP3Mails.Tables["MailDetails"].Rows[0]["RECEIVEDTIME"].ToString()).ToString("yyyy/MMM/dd HH:mm:ss", System.Globalization.CultureInfo.CreateSpecificCulture("en-US"));
+                                oDRow["LETTER_DATE"] = Convert.ToDateTime(dr["RECEIVEDTIME"].ToString()).ToString("yyyy/MMM/dd HH:mm:ss", System.Globalization.CultureInfo.CreateSpecificCulture("en-US"));
+                                oDRow["CORR_RECEIPT_DATE"] = Convert.ToDateTime(dr["RECEIVEDTIME"].ToString()).ToString("yyyy/MMM/dd HH:mm:ss", System.Globalization.CultureInfo.CreateSpecificCulture("en-US"));
                                 oDRow["UNIQUE_MAIL_ID"] = dr["UNIQUE_MAIL_ID"].ToString();
 
                                 if (iGeneratePrefix == 1) oDRow["CORR_SOURCE"] = 1;
@@ -332,7 +332,7 @@ namespace WrenchEpcScheduler
                                 {
                                     int iProcessId = iLogCorrId;
 
-                                    string[] sToEmail = Wrenchtools.CompileSQL(sToUserLoginName).Trim().Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
+                                    string[] sToEmail = sToUserLoginName.Trim().Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
                                     for (int i = 0; i < sToEmail.Length; i++)
                                     {
                                         if (!sToEmail[i].Contains("@")) //users list except TO
@@ -340,7 +340,7 @@ namespace WrenchEpcScheduler
                                             DataRow oRowCorrToUsers = oDSAddDocument.Tables["CORRESPONDENCE_RECIPIENTS"].NewRow();
                                             oRowCorrToUsers["PROCESS_ID"] = iProcessId;
                                             oRowCorrToUsers["RECIPIENTS_TYPE"] = 0;
-                                            string[] sToUserName = Wrenchtools.CompileSQL(sToEmail[i].ToString()).Trim().Split(new[] { '(' }, StringSplitOptions.RemoveEmptyEntries);
+                                            string[] sToUserName = sToEmail[i].ToString().Trim().Split(new[] { '(' }, StringSplitOptions.RemoveEmptyEntries);
                                             oRowCorrToUsers["RECIPIENTS"] = sToUserName[0].ToString();
                                             oRowCorrToUsers["READ_STATUS"] = 0;
                                             oDSAddDocument.Tables["CORRESPONDENCE_RECIPIENTS"].Rows.Add(oRowCorrToUsers);
@@ -355,7 +355,7 @@ namespace WrenchEpcScheduler
                                         }
                                     }
 
-                                    string[] sCCEmail = Wrenchtools.CompileSQL(sCCUserLoginName).Trim().Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
+                                    string[] sCCEmail = sCCUserLoginName.Trim().Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
                                     for (int i = 0; i < sCCEmail.Length; i++)
                                     {
                                         if (!sCCEmail[i].Contains("@")) //users list except CC
@@ -363,7 +363,7 @@ namespace WrenchEpcScheduler
                                             DataRow oRowCorrCCUsers = oDSAddDocument.Tables["CORRESPONDENCE_RECIPIENTS"].NewRow();
                                             oRowCorrCCUsers["PROCESS_ID"] = iProcessId;
                                             oRowCorrCCUsers["RECIPIENTS_TYPE"] = 1;
-                                            string[] sCCUserName = Wrenchtools.CompileSQL(sCCEmail[i].ToString().Replace(";", "")).Trim().Split(new[] { '(' }, StringSplitOptions.RemoveEmptyEntries);
+                                            string[] sCCUserName = sCCEmail[i].ToString().Replace(";", "").Trim().Split(new[] { '(' }, StringSplitOptions.RemoveEmptyEntries);
                                             oRowCorrCCUsers["RECIPIENTS"] = sCCUserName[0].ToString();
                                             oRowCorrCCUsers["READ_STATUS"] = 0;
                                             oDSAddDocument.Tables["CORRESPONDENCE_RECIPIENTS"].Rows.Add(oRowCorrCCUsers);
