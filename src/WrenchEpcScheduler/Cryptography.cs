@@ -120,11 +120,12 @@ namespace WrenchEpcScheduler
             long nFileLen = 0;
             byte[] tPublicKey = new byte[16]; // key placeholder
             byte[] toSaltBytes = new byte[16]; // salt placeholder
+            FileStream fin = null, fout = null;
 
             try
             {
-                FileStream fin = new FileStream(inName, FileMode.Open, FileAccess.Read);
-                FileStream fout = new FileStream(outName, FileMode.OpenOrCreate, FileAccess.Write);
+                fin = new FileStream(inName, FileMode.Open, FileAccess.Read);
+                fout = new FileStream(outName, FileMode.OpenOrCreate, FileAccess.Write);
                 fout.SetLength(0);
                 nFileLen = fin.Length;
                 SymmetricAlgorithm symmetricKey = SymmetricAlgorithm.Create();
@@ -143,6 +144,8 @@ namespace WrenchEpcScheduler
             catch (System.Exception exc)
             {
                 rsErr = exc.Message;
+                if (fout != null) fout.Close();
+                if (fin != null) fin.Close();
             }
             return iRet;
         }
@@ -160,11 +163,12 @@ namespace WrenchEpcScheduler
             long nFileLen = 0;
             byte[] _Key = null;
             byte[] toSaltBytes = new byte[16]; // salt placeholder
+            FileStream fin = null, fout = null;
             try
             {
                 _Key = GenerateByteKey(vsKey);
-                FileStream fin = new FileStream(inName, FileMode.Open, FileAccess.Read);
-                FileStream fout = new FileStream(outName, FileMode.OpenOrCreate, FileAccess.Write);
+                fin = new FileStream(inName, FileMode.Open, FileAccess.Read);
+                fout = new FileStream(outName, FileMode.OpenOrCreate, FileAccess.Write);
                 fout.SetLength(0);
                 nFileLen = fin.Length;
                 SymmetricAlgorithm symmetricKey = SymmetricAlgorithm.Create();
@@ -184,6 +188,8 @@ namespace WrenchEpcScheduler
             catch (System.Exception exc)
             {
                 rsErr = exc.Message;
+                if (fout != null) fout.Close();
+                if (fin != null) fin.Close();
             }
             return iRet;
         }
@@ -264,11 +270,12 @@ namespace WrenchEpcScheduler
 
             byte[] tPublicKey = new byte[16]; // key placeholder
             byte[] toSaltBytes = new byte[16]; // salt placeholder
+            FileStream fin = null, fout = null;
 
             try
             {
-                FileStream fin = new FileStream(inName, FileMode.Open, FileAccess.Read);
-                FileStream fout = new FileStream(outName, FileMode.OpenOrCreate, FileAccess.Write);
+                fin = new FileStream(inName, FileMode.Open, FileAccess.Read);
+                fout = new FileStream(outName, FileMode.OpenOrCreate, FileAccess.Write);
                 fout.SetLength(0);
                 orgLen = fin.Length;
                 SymmetricAlgorithm symmetricKey = SymmetricAlgorithm.Create();
@@ -288,6 +295,8 @@ namespace WrenchEpcScheduler
             catch (System.Exception exc)
             {
                 rsErr = exc.Message;
+                if (fout != null) fout.Close();
+                if (fin != null) fin.Close();
             }
             return iRet;
         }
@@ -300,12 +309,13 @@ namespace WrenchEpcScheduler
             byte[] barr = new byte[CHUNK];
             byte[] _Key = null;
             byte[] toSaltBytes = new byte[16]; // salt placeholder
+            FileStream fin = null, fout = null;
 
             try
             {
                 _Key = GenerateByteKey(vsKey);
-                FileStream fin = new FileStream(inName, FileMode.Open, FileAccess.Read);
-                FileStream fout = new FileStream(outName, FileMode.OpenOrCreate, FileAccess.Write);
+                fin = new FileStream(inName, FileMode.Open, FileAccess.Read);
+                fout = new FileStream(outName, FileMode.OpenOrCreate, FileAccess.Write);
                 fout.SetLength(0);
                 orgLen = fin.Length;
                 SymmetricAlgorithm symmetricKey = SymmetricAlgorithm.Create();
@@ -325,6 +335,8 @@ namespace WrenchEpcScheduler
             catch (System.Exception exc)
             {
                 rsErr = exc.Message;
+                if (fout != null) fout.Close();
+                if (fin != null) fin.Close();
             }
             return iRet;
         }
