@@ -20,7 +20,6 @@ namespace WrenchEpcScheduler
 {
     public partial class SchedulerTools
     {
-        #region "TP77 - Attachment"
 
         #region "SaveMailDetails"
         public int SaveMailDetails(int iSequenceNumber, ref System.Data.DataSet oDsPOP3Mails, int iGenokey, int iObjectType, int iProjectID, int iDeleteMails, string SUserName, ref string sLog, ref string sErr)
@@ -62,7 +61,7 @@ namespace WrenchEpcScheduler
 
             try
             {
-                // TP77 - Attachment. Need to get project id in every case
+                // Need to get project id in every case
                 if (iObjectType == 5)
                 {
                     iTargetObjectID = iProjectID;
@@ -290,7 +289,7 @@ namespace WrenchEpcScheduler
                                 oDRow["IS_RELEASED"] = 0;
                                 oDRow["SHEET_NO"] = 1;
                                 oDRow["NO_OF_SHEETS"] = 1;
-                                //TP77 - Attachment. Need to fill order id
+                                //Need to fill order id
                                 oDRow["ORDER_ID"] = iProjectID;
                                 oDRow["REV_SERIES_ID"] = iRevisionSeries;
                                 oDRow["REV_NO_INDEX"] = 0;
@@ -573,7 +572,6 @@ namespace WrenchEpcScheduler
                     }
                 }
 
-                //EF-1412
                 //Delete local mail attachment for temporary storage
                 foreach (DataRow dr in oDsPOP3Mails.Tables["Attachments"].Rows)
                 {
@@ -649,7 +647,6 @@ namespace WrenchEpcScheduler
 
                 roTools.CallLights += new Shared.Tools.DelegateCallLights(CallLights);
 
-               // EN-330
                 iRetVal = Shared.Manager.ReadData("SERVER", "SERVER_URL", ref sConfigURL,
                                         sConfigFilePath, ref sServerPath);
 
@@ -699,7 +696,6 @@ namespace WrenchEpcScheduler
                 }
                 catch (Exception)
                 {
-                    //EN_19-02-2009
                 }
             }
             catch (Exception)
@@ -718,7 +714,7 @@ namespace WrenchEpcScheduler
         #endregion
         #region LinkCorrespondenceToProject
         /// <summary>
-        /// TP77 - Attach
+        /// Attaches the correspondence to the project
         /// </summary>
         private int LinkCorrespondenceToProject(int iOrderID, int iCorrespondenceId, string sGroupCaption, ref string rsErr)
         {
@@ -777,7 +773,6 @@ namespace WrenchEpcScheduler
         }
         #endregion
 
-        //TP77 NUC_WRAPPER - Mail Server
         #region Fetch POP3 Mails for POP
         /// <summary>
         /// Fetch POP3 Mails into the local download folder.
@@ -825,7 +820,6 @@ namespace WrenchEpcScheduler
             {
             }
         }
-        #endregion
         #endregion
     }
 }
