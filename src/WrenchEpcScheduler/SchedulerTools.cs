@@ -62,11 +62,11 @@ namespace WrenchEpcScheduler
             try
             {
                 // Need to get project id in every case
-                if (iObjectType == 5)
+                if (iObjectType == Convert.ToInt32(NucleusEnumerators.ProcessType.PROJECT))
                 {
                     iTargetObjectID = iProjectID;
                 }
-                else if (iObjectType == 10)
+                else if (iObjectType == Convert.ToInt32(NucleusEnumerators.ProcessType.SITEENGG))
                 {
                     iTargetObjectID = iGenokey;
                 }
@@ -126,7 +126,7 @@ namespace WrenchEpcScheduler
                     {
                         iLogCorrId++;
 
-                        if (iObjectType == 5)
+                        if (iObjectType == Convert.ToInt32(NucleusEnumerators.ProcessType.PROJECT))
                         {
                             psSQL[0] = "*,SELECT count(*) MAIL_ID FROM DOC_CORRESPONDENCE INNER JOIN DOC_INFO ON DOC_CORRESPONDENCE.IDOC_ID=DOC_INFO.IDOC_ID " +
 
@@ -282,7 +282,7 @@ namespace WrenchEpcScheduler
                                 // Fill Row
                                 dr["PROCESS_ID"] = iLogCorrId;
                                 oDRow["PROCESS_ID"] = iLogCorrId;
-                                oDRow["DOC_TYPE"] = 2;
+                                oDRow["DOC_TYPE"] = Convert.ToInt32(NucleusEnumerators.Document.DocumentType.Correspondence);
                                 oDRow["GENO_KEY"] = iGenokey;
                                 oDRow["DOC_NO"] = sDocNo;
                                 oDRow["DOC_DESCRIPTION"] = dr["Subject"].ToString();
@@ -424,7 +424,7 @@ namespace WrenchEpcScheduler
                                 {
                                     DataSet oDSReleaseDoc = new DataSet();
                                     DataRow oDrowRelease;
-                                    if (oGateWay.GetSchema_Document((NucleusEnumerators.Document.Operations)6, ref oDSReleaseDoc, ref sErr) < 1) throw new ApplicationException(sErr);
+                                    if (oGateWay.GetSchema_Document(NucleusEnumerators.Document.Operations.Release, ref oDSReleaseDoc, ref sErr) < 1) throw new ApplicationException(sErr);
 
                                     oDrowRelease = oDSReleaseDoc.Tables["INPUT_MAIN"].NewRow();
                                     oDrowRelease["PROCESS_ID"] = 1;
@@ -445,7 +445,7 @@ namespace WrenchEpcScheduler
                                     AddAttachmentsAsAssociated(lIDocID, 0, presults_att);
                                 }
 
-                                if (iObjectType == 5 || iObjectType == 1)
+                                if (iObjectType == Convert.ToInt32(NucleusEnumerators.ProcessType.PROJECT) || iObjectType == 1)
                                 {
                                     if (LinkCorrespondenceToProject(iProjectID, iLogCorID, "", ref sErr) != 1) throw new ApplicationException(sErr);
                                     dr["COR_MAIL_ID"] = iLogCorID;
