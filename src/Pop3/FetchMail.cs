@@ -29,20 +29,9 @@ namespace Pop3
 
         public void FetchPop3MailNucleus(ref DataSet oDsPop3Mails, int iGenokey, int iObjectType, int iProjectID, int iDeleteMails, ref String sLog, ref String sErr)
         {
-            int iDecryptResult = 0;
-            int iInterfaceType = 1;
-            int iMailProviderType = 0;
-            int iRows = 0;
             int iResult = 0;
-            string sPassword = string.Empty;
-            string sDecryptOut = string.Empty;
-            string sProcedureName = string.Empty;
-            string sSQL = string.Empty;
             int iCounterID = -1;
-            int iRetRows = 0;
-            string sIMAPPathname = string.Empty;
             string[] sSQLs = new string[1];
-            int iCorrID = -1;
             Nucleus_GateWay Fetch = new Nucleus_GateWay();
             DataSet oDsSchema = new DataSet();
             DataSet oDsPop3MailsNucleus = new DataSet();

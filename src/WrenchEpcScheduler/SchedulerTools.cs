@@ -46,15 +46,11 @@ namespace WrenchEpcScheduler
             string sFileNameDescription = string.Empty;
             string sFileExt = string.Empty;
             int iAssociatedSeq = -1;
-            string strSqlCommand = string.Empty;
             int[] plRetainColumnIndex = new int[1];
-            DataSet oDsDocCorr = new DataSet();
-            DataSet oDsMailCorr = new DataSet();
             int iNextMailDetailsID = -1;
             int iRevisionNo = 0;
             int iLogCorID = -1;
             Nucleus_GateWay oNucleus_GateWay = new Nucleus_GateWay();
-            int iDeleteProcessor = -1;
             DataSet oMailDS = new DataSet();
             DataRow oMailRow = null;
             int iTargetObjectID = -1;
@@ -416,7 +412,6 @@ namespace WrenchEpcScheduler
                                 if (oGateWay.ManageFile(ref lFileID, sMailFileName, sLocalFilePath, sFileNameDescription,
                                     iAssociatedSeq, ref sErr, NucleusEnumerators.Document.DocumentType.Correspondence, NucleusEnumerators.Document.Operations.Create) != 1)
                                 {
-                                    iDeleteProcessor = 1;
                                     throw new ApplicationException(sErr);
                                 }
 
@@ -616,8 +611,6 @@ namespace WrenchEpcScheduler
             string sDecryptedProxyPwd = "";
 
             string sLoc;
-            DataSet oSchemaDS = new DataSet();
-            string[] paszFilter = new string[2];
 
             try
             {
@@ -794,9 +787,6 @@ namespace WrenchEpcScheduler
             , ref string rsErr)
         {
             string soLicenseType = string.Empty;
-            string sTcpStatus = string.Empty;
-            string sPbtnMsg = string.Empty;
-            string sPIntervalMsg = string.Empty;
 
             try
             {
