@@ -63,7 +63,7 @@ namespace Pop3
                                     + " AND OBJECT_ID =" + iObjectID;
                     if (!(oSchedTools.GetData(sSQLs, ref odsPrevMailDetails, ref sErr) == 1))
                         throw new ApplicationException("Failed to get previous mail details." + sErr.ToString());
-                    if (odsPrevMailDetails != null && odsPrevMailDetails.Tables[0].Rows.Count > 0 && odsPrevMailDetails.Tables[0].Rows.Count > 0)
+                    if (odsPrevMailDetails != null && odsPrevMailDetails.Tables[0].Rows.Count > 0)
                     {
                         sPrevMailUID = odsPrevMailDetails.Tables[0].Rows[0]["UNIQUE_MAIL_ID"].ToString();
                     }
@@ -185,18 +185,11 @@ namespace Pop3
                     oDsPop3MailsNucleus.Tables[2].TableName = "ATTACHMENTS";
 
                     oDsPop3MailsNucleus.AcceptChanges();
-                    oDsPop3Mails = null;
                     oDsPop3Mails = new DataSet();
-                    oDt = null;
-                    oDt = new DataTable();
                     oDt = oDsPop3MailsNucleus.Tables["MAILDETAILS"].Copy();
                     oDsPop3Mails.Tables.Add(oDt);
-                    oDt = null;
-                    oDt = new DataTable();
                     oDt = oDsPop3MailsNucleus.Tables["RECIPIENT"].Copy();
                     oDsPop3Mails.Tables.Add(oDt);
-                    oDt = null;
-                    oDt = new DataTable();
                     oDt = oDsPop3MailsNucleus.Tables["ATTACHMENTS"].Copy();
                     oDsPop3Mails.Tables.Add(oDt);
                     oDsPop3Mails.AcceptChanges();

@@ -63,8 +63,7 @@ namespace WrenchEpcScheduler
                 byte[] cipherTextBytes = memoryStream.ToArray();
                 memoryStream.Close();
                 cryptoStream.Close();
-                String cipherText = Convert.ToBase64String(cipherTextBytes);
-                rsOut = cipherText;
+                rsOut = Convert.ToBase64String(cipherTextBytes);
                 iRet = 1;
             }
             catch (System.Exception exc)
@@ -95,8 +94,7 @@ namespace WrenchEpcScheduler
                 byte[] cipherTextBytes = memoryStream.ToArray();
                 memoryStream.Close();
                 cryptoStream.Close();
-                String cipherText = Convert.ToBase64String(cipherTextBytes);
-                rsOut = cipherText;
+                rsOut = Convert.ToBase64String(cipherTextBytes);
                 iRet = 1;
             }
             catch (System.Exception exc)
@@ -220,8 +218,7 @@ namespace WrenchEpcScheduler
                 Int32 decryptedByteCount = cryptoStream.Read(plainTextBytes, 0, plainTextBytes.Length);
                 memoryStream.Close();
                 cryptoStream.Close();
-                string Orginal = Encoding.Unicode.GetString(plainTextBytes, 0, decryptedByteCount);
-                rsOut = Orginal.Replace("\0", "");
+                rsOut = Encoding.Unicode.GetString(plainTextBytes, 0, decryptedByteCount).Replace("\0", "");
                 iRet = 1;
             }
             catch (System.Exception exc)
@@ -250,8 +247,7 @@ namespace WrenchEpcScheduler
                 Int32 decryptedByteCount = cryptoStream.Read(plainTextBytes, 0, plainTextBytes.Length);
                 memoryStream.Close();
                 cryptoStream.Close();
-                string Orginal = Encoding.Unicode.GetString(plainTextBytes, 0, decryptedByteCount);
-                rsOut = Orginal.Replace("\0", "");
+                rsOut = Encoding.Unicode.GetString(plainTextBytes, 0, decryptedByteCount).Replace("\0", "");
                 iRet = 1;
             }
             catch (System.Exception exc)

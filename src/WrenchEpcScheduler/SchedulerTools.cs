@@ -502,7 +502,6 @@ namespace WrenchEpcScheduler
                                     oMailDS.Tables["INPUT_MAIN"].Rows.Add(oMailRow);
                                     oMailDS.AcceptChanges();
 
-                                    oMailRow = null;
                                     oMailRow = oMailDS.Tables["INPUT_MAIL_DETAILS"].NewRow();
                                     oMailRow["PROCESS_ID"] = 1;
                                     oMailRow["MAIL_SERVER_UID"] = dr["UNIQUE_MAIL_ID"];
@@ -539,7 +538,6 @@ namespace WrenchEpcScheduler
                         oMailDS.Tables["INPUT_MAIN"].Rows.Add(oMailRow);
                         oMailDS.AcceptChanges();
 
-                        oMailRow = null;
                         oMailRow = oMailDS.Tables["INPUT_MAIL_DETAILS"].NewRow();
                         oMailRow["PROCESS_ID"] = 1;
                         oMailRow["MAIL_SERVER_UID"] = dr["UNIQUE_MAIL_ID"];
@@ -720,7 +718,6 @@ namespace WrenchEpcScheduler
             int rlRetAgencyID = -1;
             try
             {
-                retColIndex = new int[1];
                 retColIndex[0] = 23;
                 rlRetAgencyID = wrGateWay.GetSchemaUpdateProject(ref oDS, retColIndex, ref rsErr);
                 if (rlRetAgencyID != 1) return -1;
@@ -738,7 +735,6 @@ namespace WrenchEpcScheduler
 
                 if (oDS.Tables.Contains("ATTACH_CORRESPONDENCE"))
                 {
-                    oDRow = null;
                     oDRow = oDS.Tables["ATTACH_CORRESPONDENCE"].NewRow();
                     oDRow["PROCESS_ID"] = 1;
                     oDRow["CORR_ID"] = iCorrespondenceId;
