@@ -25,7 +25,7 @@ namespace WrenchEpcScheduler
         public int SaveMailDetails(int iSequenceNumber, ref System.Data.DataSet oDsPOP3Mails, int iGenokey, int iObjectType, int iProjectID, int iDeleteMails, string SUserName, ref string sLog, ref string sErr)
         {
             int iRetVal = -1;
-            int iLogCorrId = 0;
+            int iProcessId = 0;
             
             String[] psSQL = new string[1];
             DataSet oDSMasterTMP = null;
@@ -49,7 +49,7 @@ namespace WrenchEpcScheduler
             int[] plRetainColumnIndex = new int[1];
             int iNextMailDetailsID = -1;
             int iRevisionNo = 0;
-            int iLogCorID = -1;
+            int iCorrID = -1;
             Nucleus_GateWay oNucleus_GateWay = new Nucleus_GateWay();
             DataSet oMailDS = new DataSet();
             DataRow oMailRow = null;
@@ -120,7 +120,7 @@ namespace WrenchEpcScheduler
 
                     if (dr["MAILID"].ToString().Trim().Length > 0)
                     {
-                        iLogCorrId++;
+                        iProcessId++;
 
                         if (iObjectType == Convert.ToInt32(NucleusEnumerators.ProcessType.PROJECT))
                         {
@@ -276,8 +276,8 @@ namespace WrenchEpcScheduler
                                 #region AddDocInputRow
                                 oDRow = oDSAddDocument.Tables["INPUT_MAIN"].NewRow();
                                 // Fill Row
-                                dr["PROCESS_ID"] = iLogCorrId;
-                                oDRow["PROCESS_ID"] = iLogCorrId;
+                                dr["PROCESS_ID"] = iProcessId;
+                                oDRow["PROCESS_ID"] = iProcessId;
                                 oDRow["DOC_TYPE"] = Convert.ToInt32(NucleusEnumerators.Document.DocumentType.Correspondence);
                                 oDRow["GENO_KEY"] = iGenokey;
                                 oDRow["DOC_NO"] = sDocNo;
@@ -298,7 +298,7 @@ namespace WrenchEpcScheduler
                                 #region AddDocCorrespondenceInputRow
                                 oDRow = oDSAddDocument.Tables["INPUT_DOC_CORRESPONDENCE"].NewRow();
 
-                                oDRow["PROCESS_ID"] = iLogCorrId;
+                                oDRow["PROCESS_ID"] = iProcessId;
                                 oDRow["MAIL_FROM"] = dr["SenderName"].ToString();
                                 if (sToUserLoginName.Length > 0) oDRow["MAIL_TO"] = sToUserLoginName.Substring(0, sToUserLoginName.Length - 1);
                                 if (sCCUserLoginName.Length > 0) oDRow["MAIL_CC"] = sCCUserLoginName.Substring(0, sCCUserLoginName.Length - 1);
@@ -325,7 +325,6 @@ namespace WrenchEpcScheduler
                                 #region StandardCorrespondenceUserAssignment
                                 if (iGeneratePrefix == 1)
                                 {
-                                    int iProcessId = iLogCorrId;
 
                                     string[] sToEmail = sToUserLoginName.Trim().Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
                                     for (int i = 0; i < sToEmail.Length; i++)
@@ -397,10 +396,10 @@ namespace WrenchEpcScheduler
 
                                 int.TryParse(oDSAddDocument.Tables[0].Rows[0]["FILE_ID"].ToString(), out lFileID);
                                 int.TryParse(oDSAddDocument.Tables[0].Rows[0]["IDOC_ID"].ToString(), out lIDocID);
-                                int.TryParse(oDSAddDocument.Tables[0].Rows[0]["CORR_ID"].ToString(), out iLogCorID);
+                                int.TryParse(oDSAddDocument.Tables[0].Rows[0]["CORR_ID"].ToString(), out iCorrID);
 
                                 dr["IDOC_ID"] = lIDocID;
-                                dr["CORR_ID"] = iLogCorID;
+                                dr["CORR_ID"] = iCorrID;
                                 dr["GENO_KEY"] = iGenokey;
                                 dr["REVISION_NO"] = iRevisionNo;
 
@@ -442,8 +441,8 @@ namespace WrenchEpcScheduler
 
                                 if (iObjectType == Convert.ToInt32(NucleusEnumerators.ProcessType.PROJECT) || iObjectType == 1)
                                 {
-                                    if (LinkCorrespondenceToProject(iProjectID, iLogCorID, "", ref sErr) != 1) throw new ApplicationException(sErr);
-                                    dr["COR_MAIL_ID"] = iLogCorID;
+                                    if (LinkCorrespondenceToProject(iProjectID, iCorrID, "", ref sErr) != 1) throw new ApplicationException(sErr);
+                                    dr["COR_MAIL_ID"] = iCorrID;
   
                                     psSQL[0] = "" +
                                               "Update ORDER_RESOURCES set MAIL_FETCH_ON =" + MailReceivedOn + " " +
@@ -715,12 +714,12 @@ namespace WrenchEpcScheduler
             int[] retColIndex = new int[1];
 
             DataRow oDRow;
-            int rlRetAgencyID = -1;
+            int iRetVal = -1;
             try
             {
                 retColIndex[0] = 23;
-                rlRetAgencyID = wrGateWay.GetSchemaUpdateProject(ref oDS, retColIndex, ref rsErr);
-                if (rlRetAgencyID != 1) return -1;
+                iRetVal = wrGateWay.GetSchemaUpdateProject(ref oDS, retColIndex, ref rsErr);
+                if (iRetVal != 1) return -1;
 
                 if (oDS == null || oDS.Tables.Count == 0)
                 {
@@ -743,8 +742,8 @@ namespace WrenchEpcScheduler
                     oDS.AcceptChanges();
                 }
 
-                rlRetAgencyID = wrGateWay.UpdateProject(ref oDS, ref rsErr);
-                if (rlRetAgencyID != 1) return -1;
+                iRetVal = wrGateWay.UpdateProject(ref oDS, ref rsErr);
+                if (iRetVal != 1) return -1;
             }
             catch (System.Exception ex)
             {
@@ -788,13 +787,13 @@ namespace WrenchEpcScheduler
             {
                 // Create Return dataset. If error return
                 this.CreateMailDataSet(ref oDsPop3Mails, ref rsErr);
-                Pop3.FetchMail OBJFetchAttachment = new Pop3.FetchMail();
-                OBJFetchAttachment.SUserName = sIncoming;
-                OBJFetchAttachment.SPassword = sMailPassword;
-                OBJFetchAttachment.SServerName = sPOP3Server;
-                OBJFetchAttachment.IPortNo = iPOP3Port;
-                OBJFetchAttachment.SDownloadPath = System.Windows.Forms.Application.StartupPath + "\\WRENCH TEMP\\";
-                OBJFetchAttachment.FetchPop3MailNucleus(ref oDsPop3Mails, iGenokey, iObjectType, iProjectID, iDeleteMails, ref sLog, ref rsErr);
+                Pop3.FetchMail oFetchMail = new Pop3.FetchMail();
+                oFetchMail.SUserName = sIncoming;
+                oFetchMail.SPassword = sMailPassword;
+                oFetchMail.SServerName = sPOP3Server;
+                oFetchMail.IPortNo = iPOP3Port;
+                oFetchMail.SDownloadPath = System.Windows.Forms.Application.StartupPath + "\\WRENCH TEMP\\";
+                oFetchMail.FetchPop3MailNucleus(ref oDsPop3Mails, iGenokey, iObjectType, iProjectID, iDeleteMails, ref sLog, ref rsErr);
                 return 1;
             }
             catch (System.Exception ex)
