@@ -20,7 +20,6 @@ namespace WrenchEpcScheduler
 {
     public partial class SchedulerTools
     {
-
         #region "SaveMailDetails"
         public int SaveMailDetails(int iSequenceNumber, ref System.Data.DataSet oDsPOP3Mails, int iGenokey, int iObjectType, int iProjectID, int iDeleteMails, string SUserName, ref string sLog, ref string sErr)
         {
